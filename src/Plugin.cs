@@ -267,7 +267,7 @@ public sealed class Plugin : BaseUnityPlugin
         PrefabManager.OnPrefabsRegistered += Register;
         PieceManager.OnPiecesRegistered += Register;
         // Clients parse the synchronized server values again, so requirements follow the server.
-        SynchronizationManager.OnConfigurationSynchronized += (_, _) => ApplyCosts();
+        SynchronizationManager.OnConfigurationSynchronized += OnSynchronized;
         Harmony harmony = new(Guid);
         harmony.PatchAll();
 
@@ -333,10 +333,13 @@ public sealed class Plugin : BaseUnityPlugin
     private ConfigEntry<string> Bind(string name, string value, string description) =>
         Config.Bind("Building", name, value, new ConfigDescription(description, null, new ConfigurationManagerAttributes { IsAdminOnly = true }));
 
+    private void OnSynchronized(object sender, ConfigurationSynchronizationEventArgs args) => ApplyCosts();
+
     private void OnDestroy()
     {
         PrefabManager.OnPrefabsRegistered -= Register;
         PieceManager.OnPiecesRegistered -= Register;
+        SynchronizationManager.OnConfigurationSynchronized -= OnSynchronized;
         foreach (SoftReference<GameObject> reference in heldCamps.Values) reference.Release();
         heldCamps.Clear();
         TraderOutfits.Clear();
