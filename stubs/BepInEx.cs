@@ -58,7 +58,7 @@ namespace BepInEx.Bootstrap
         /// </summary>
         public static void LoadPlugins(Assembly assembly)
         {
-            ManagerObject ??= new GameObject("BepInEx_Manager");
+            if (!ManagerObject) ManagerObject = new GameObject("BepInEx_Manager");
             foreach (Type type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
