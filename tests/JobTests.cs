@@ -241,11 +241,9 @@ public class JobTests
         Renderer body = Entry("MWL_PlainsTavern1_Vendor").Prefab.GetComponentInChildren<Renderer>(true);
         Material dyed = body.sharedMaterials[0];
         Assert.Equal("MadTraders_Outfit_MWL_PlainsTavern1_Vendor", dyed.name);
-        Texture2D cloth = (Texture2D)dyed.mainTexture;
-        Assert.Equal("MadTraders_Cloth_923B50", cloth.name);
-        Color[] pixels = cloth.GetPixels();
-        Assert.Equal(new[] { "C5506C", "CC1A1A", "808080" }, new[] { 0, 9, 56 }.Select(i => string.Concat(
-            new[] { pixels[i].r, pixels[i].g, pixels[i].b }.Select(c => ((int)MathF.Round(c * 255)).ToString("X2")))));
+        // The live vendor shares the prefab's dyed copy, so the host's look line reads its pixels.
+        ZNetView live = ZNetScene.instance.m_instances.First(v => Plugin.Name(v) == "MWL_PlainsTavern1_Vendor");
+        Assert.Same(dyed, live.GetComponentInChildren<Renderer>().sharedMaterials[0]);
         Assert.Contains("LOOK Body: MadTraders_Outfit_MWL_PlainsTavern1_Vendor / MadTraders_Cloth_923B50 cloth=#C5506C detail=#CC1A1A plain=#808080",
             Run("look MWL_PlainsTavern1_Vendor"));
         Assert.Contains("LOOK Body: HaldorMat / Haldor_d cloth=#808080", Run("look Haldor"));
