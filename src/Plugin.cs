@@ -174,7 +174,7 @@ public sealed class Plugin : BaseUnityPlugin
             // 0.5, -2) and min.y -0.3, localPosition becomes (-1, 0.3, 2).
             child.transform.localPosition = new Vector3(-bounds.center.x, -bounds.min.y, -bounds.center.z);
             // Turns on every renderer, including ones that were disabled in the camp.
-            foreach (Renderer render in wrapper.GetComponentsInChildren<Renderer>(true)) render.enabled = true;
+            foreach (Renderer renderer in wrapper.GetComponentsInChildren<Renderer>(true)) renderer.enabled = true;
             foreach (Collider collider in wrapper.GetComponentsInChildren<Collider>(true))
                 if (collider.isTrigger) UnityEngine.Object.DestroyImmediate(collider);
             // Trigger colliders are gone by now; if no solid collider is left, a box from the
@@ -273,15 +273,15 @@ public sealed class Plugin : BaseUnityPlugin
 
         // Dispatches on the first argument: "camps", "unlockall" or "traders"; anything else
         // prints the default listing.
-        new Terminal.ConsoleCommand("madtraders", "List discovered traders, build pieces and nearby trader copies.", _ =>
+        new Terminal.ConsoleCommand("madtraders", "List discovered traders, build pieces and nearby trader copies.", args =>
         {
-            if (_.Args.Length > 1 && _.Args[1] == "camps") { LogCampLayouts(); return; }
-            if (_.Args.Length > 1 && _.Args[1] == "unlockall")
+            if (args.Args.Length > 1 && args.Args[1] == "camps") { LogCampLayouts(); return; }
+            if (args.Args.Length > 1 && args.Args[1] == "unlockall")
             {
                 Player player = Player.m_localPlayer;
-                if (!player || !ZNet.instance || !_.Context.IsCheatsEnabled())
+                if (!player || !ZNet.instance || !args.Context.IsCheatsEnabled())
                 {
-                    _.Context.AddString("Enable devcommands to unlock traders for testing.");
+                    args.Context.AddString("Enable devcommands to unlock traders for testing.");
                     return;
                 }
 
@@ -291,11 +291,11 @@ public sealed class Plugin : BaseUnityPlugin
                     Known(player).Add(entry.Piece.m_name);
                 Refresh(player);
                 string message = $"Unlocked all {Entries.Values.Count(e => e.IsTrader)} registered traders and their furnishings for this character and world.";
-                _.Context.AddString(message);
+                args.Context.AddString(message);
                 Self.Logger.LogInfo(message);
                 return;
             }
-            if (_.Args.Length > 1 && _.Args[1] == "traders")
+            if (args.Args.Length > 1 && args.Args[1] == "traders")
             {
                 // Reads Jotunn's non-public Prefabs property to name the mod that registered each
                 // trader. Traders missing from it are labelled as vanilla or directly registered.
@@ -308,7 +308,7 @@ public sealed class Plugin : BaseUnityPlugin
                         : "Vanilla or directly registered";
                     string line = $"TRADER {entry.Prefab.name} | {Localization.instance.Localize(entry.Piece.m_name)} | " +
                                   $"{collection} | unlocked={Unlocked(Player.m_localPlayer, entry)}";
-                    _.Context.AddString(line);
+                    args.Context.AddString(line);
                     Self.Logger.LogInfo(line);
                 }
                 return;
@@ -316,11 +316,11 @@ public sealed class Plugin : BaseUnityPlugin
             // The default listing prints every entry, then every active Trader in the scene with
             // its shop items and prices.
             foreach (Entry entry in Entries.Values)
-                _.Context.AddString($"{entry.Prefab.name}: unlocked={Unlocked(Player.m_localPlayer, entry)} trader={entry.IsTrader} icon={(bool)entry.Piece.m_icon}");
+                args.Context.AddString($"{entry.Prefab.name}: unlocked={Unlocked(Player.m_localPlayer, entry)} trader={entry.IsTrader} icon={(bool)entry.Piece.m_icon}");
             foreach (Trader trader in UnityEngine.Object.FindObjectsByType<Trader>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 ZNetView view = trader.GetComponentInParent<ZNetView>();
-                _.Context.AddString($"NPC {Name(trader)} built={view?.GetComponent<Piece>()?.IsPlacedByPlayer()} position={trader.transform.position} rotation={trader.transform.eulerAngles} parent={view?.transform.parent?.name} shop={string.Join(",", trader.GetAvailableItems().Select(i => i.m_prefab ? i.m_prefab.name + ":" + i.m_price : i.m_name))}");
+                args.Context.AddString($"NPC {Name(trader)} built={view?.GetComponent<Piece>()?.IsPlacedByPlayer()} position={trader.transform.position} rotation={trader.transform.eulerAngles} parent={view?.transform.parent?.name} shop={string.Join(",", trader.GetAvailableItems().Select(i => i.m_prefab ? i.m_prefab.name + ":" + i.m_price : i.m_name))}");
             }
         });
         Logger.LogInfo("Mad Traders 0.1.3 loaded; discovery is per character and world.");
